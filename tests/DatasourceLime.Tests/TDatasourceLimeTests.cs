@@ -71,13 +71,13 @@ namespace DatasourceLime.Tests
         [Fact]
         public void PersonsBecomeARowForEachDistinctNumber()
         {
-            using (Serve("""[{"_id":1,"name":"Acme","phone":"1"}]""",
-                """[{"_id":10,"name":"Anna","phone":"100","mobilephone":"101","email":"anna@acme.example","company":1},{"_id":11,"name":"Erik","phone":"110","mobilephone":"110","company":1},{"_id":13,"name":"Olle","phone":"130","company":null}]"""))
+            using (Serve("""[{"_id":1,"name":"Acme","phone":"1"},{"_id":2,"name":"Quiet","phone":""}]""",
+                """[{"_id":10,"name":"Anna","phone":"100","mobilephone":"101","email":"anna@acme.example","company":1},{"_id":11,"name":"Erik","phone":"110","mobilephone":"110","company":1},{"_id":12,"name":"Sara","mobilephone":"120","company":2},{"_id":13,"name":"Olle","phone":"130","company":null}]"""))
             {
                 List<String[]> rows = new List<String[]>();
                 Open(Settings()).GetNextBatch(100, rows);
                 Assert.Equal(new[] { "100", "Anna", "Acme", "anna@acme.example", "", "", "", "https://acme.lime-crm.com/client/object/person/10", "limecrm:person.demo.acme.lime-crm.com?10" }, rows[1]);
-                Assert.Equal(new[] { "100 Acme", "101 Acme", "110 Acme", "130 " }, rows.Skip(1).Select(r => r[0] + " " + r[2]));
+                Assert.Equal(new[] { "100 Acme", "101 Acme", "110 Acme", "120 Quiet", "130 " }, rows.Skip(1).Select(r => r[0] + " " + r[2]));
             }
         }
 

@@ -114,17 +114,16 @@ namespace ValleTec
                         count++;
 
                         String phone = (String)jCompany["phone"];
+                        int id = (int)jCompany["_id"];
+                        String name = (String)jCompany["name"];
+                        mCompanyNames[id] = name;
                         if (!String.IsNullOrEmpty(phone))
                         {
-                            int id = (int)jCompany["_id"];
-                            String name = (String)jCompany["name"];
                             String Address = (String)jCompany["visitingaddress1"];
                             String City = (String)jCompany["visitingcity"];
                             String Country = (String)jCompany["country"];
                             String PopUpUri = "https://" + mServer + "/client/object/company/" + id.ToString();
                             String PopUpLimeLink = "limecrm:company." + mSettings.Database + "." + mServer + "?" + id.ToString();
-
-                            mCompanyNames[id] = name;
 
                             List<String> datasourceRow = new List<string>
                             {
