@@ -3,6 +3,7 @@
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Specialized;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Security;
@@ -108,14 +109,14 @@ namespace LimeServer
                 + "\r\nConnection: close\r\n\r\n" + aBody;
         }
 
-        private static void Write(System.IO.Stream aStream, String aText)
+        private static void Write(Stream aStream, String aText)
         {
             byte[] bytes = Encoding.UTF8.GetBytes(aText);
             aStream.Write(bytes, 0, bytes.Length);
         }
 
         // Reads up to the blank line byte by byte, so nothing after it (the TLS handshake) is taken.
-        private static String[] ReadHead(System.IO.Stream aStream)
+        private static String[] ReadHead(Stream aStream)
         {
             StringBuilder head = new StringBuilder();
             while (!head.ToString().EndsWith("\r\n\r\n"))
